@@ -30,6 +30,7 @@ namespace NordeTia
         private bool _hasCountdown;
         private int _pulseStep;
         private bool _cancelled;
+        private bool _closing;
 
         /// <summary>
         /// Raised when the user clicks Cancel. Subscribers should attempt to
@@ -348,7 +349,8 @@ namespace NordeTia
         {
             // A user close before cancelling is turned into a Cancel. Once _cancelled is set, a
             // later user close goes through.
-            if (e.CloseReason == CloseReason.UserClosing && !this._cancelled)
+            // Close() from code also reports UserClosing, so CloseDialog marks its own close.
+            if (e.CloseReason == CloseReason.UserClosing && !this._cancelled && !this._closing)
             {
                 // Prevent Alt-F4 from killing the dialog mid-charge.
                 // Drive Cancel instead.
@@ -383,6 +385,7 @@ namespace NordeTia
                 return;
             }
             this.StopTimers();
+            this._closing = true;
             this.Close();
         }
     }

@@ -1,0 +1,58 @@
+using System;
+using System.Globalization;
+using System.IO;
+
+namespace NordeTia
+{
+    /// <summary>
+    /// Plug-in log. When enabled, each message is one timestamped line with its level in
+    /// log\NordeTia.log beside the INI file's folder. Disabled, or before Init, it writes nothing.
+    /// It never throws into its caller.
+    /// </summary>
+    internal static class PluginLogger
+    {
+        private static readonly object Sync = new object();
+        private static string _logPath;
+
+        public static void Init(string iniFilePath, bool enabled)
+        {
+            lock (Sync)
+            {
+                _logPath = null;
+                if (!enabled || String.IsNullOrEmpty(iniFilePath)) return;
+                try
+                {
+                    string iniDir = Path.GetDirectoryName(Path.GetFullPath(iniFilePath));
+                    _logPath = Path.GetFullPath(Path.Combine(iniDir, "..", "log", "NordeTia.log"));
+                }
+                catch { }
+            }
+        }
+
+        public static void Debug(string message) { Write("DEBUG", message); }
+        public static void Info(string message)  { Write("INFO", message); }
+        public static void Warn(string message)  { Write("WARN", message); }
+        public static void Error(string message) { Write("ERROR", message); }
+
+        public static void Error(string message, Exception ex)
+        {
+            Write("ERROR", message + (ex == null ? String.Empty : " " + ex));
+        }
+
+        private static void Write(string level, string message)
+        {
+            lock (Sync)
+            {
+                if (_logPath == null) return;
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(_logPath));
+                    File.AppendAllText(_logPath,
+                        DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) +
+                        " [" + level + "] " + message + Environment.NewLine);
+                }
+                catch { }
+            }
+        }
+    }
+}

@@ -36,7 +36,7 @@ namespace NordeTia
 
         public static void Error(string message, Exception ex)
         {
-            Write("ERROR", message + (ex == null ? String.Empty : " " + ex));
+            Write("ERROR", message + (ex == null ? String.Empty : " " + ex.GetType().Name + ": " + ex.Message));
         }
 
         private static void Write(string level, string message)

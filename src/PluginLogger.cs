@@ -23,7 +23,9 @@ namespace NordeTia
                 try
                 {
                     string iniDir = Path.GetDirectoryName(Path.GetFullPath(iniFilePath));
-                    _logPath = Path.GetFullPath(Path.Combine(iniDir, "..", "log", "NordeTia.log"));
+                    string logPath = Path.GetFullPath(Path.Combine(iniDir, "..", "log", "NordeTia.log"));
+                    Directory.CreateDirectory(Path.GetDirectoryName(logPath));
+                    _logPath = logPath;
                 }
                 catch { }
             }
@@ -46,7 +48,6 @@ namespace NordeTia
                 if (_logPath == null) return;
                 try
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(_logPath));
                     File.AppendAllText(_logPath,
                         DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) +
                         " [" + level + "] " + message + Environment.NewLine);

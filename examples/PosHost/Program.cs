@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using NordeTia;
@@ -19,30 +18,23 @@ namespace PosHost
     {
         private readonly Dictionary<string, decimal[]> _items = new Dictionary<string, decimal[]>(); // ItemID: Amount, AmountWTx
 
-        internal static string Value(string block, string key)
-        {
-            Match m = Regex.Match(block ?? "", @"[{,]" + key + @"=('(?:[^']|'')*'|[^,}]*)", RegexOptions.IgnoreCase);
-            return m.Success ? m.Groups[1].Value.Trim('\'') : "";
-        }
-
-        private static decimal Number(string block, string key)
-        {
-            decimal d;
-            return decimal.TryParse(Value(block, key), NumberStyles.Any, CultureInfo.InvariantCulture, out d) ? d : 0m;
-        }
-
         public void Track(string method, string inParams)
         {
             if (method == "BeginTransaction") _items.Clear();
-            if (method == "ItemSold") _items[Value(inParams, "ItemID")] = new[] { Number(inParams, "Amount"), Number(inParams, "AmountWTx") };
-            if (method == "ItemVoided") _items.Remove(Value(inParams, "ItemID"));
+            if (method == "ItemSold") _items[ProtocolHelper.Unpack(inParams, "ItemID")] = new[] { ProtocolHelper.UnpackDecimal(inParams, "Amount"), ProtocolHelper.UnpackDecimal(inParams, "AmountWTx") };
+            if (method == "ItemVoided") _items.Remove(ProtocolHelper.Unpack(inParams, "ItemID"));
         }
 
         public void CurrentTotals(string inParams, ref string outParams)
         {
             decimal sub = _items.Values.Sum(a => a[0]), total = _items.Values.Sum(a => a[1]);
-            outParams = string.Format(CultureInfo.InvariantCulture, "{0}SubTotal={1:F2},Tax1={2:F2},Total={3:F2}{4}", "{", sub, total - sub, total, "}");
+            outParams = ProtocolHelper.Pack("SubTotal", Money(sub), "Tax1", Money(total - sub), "Total", Money(total));
             Console.WriteLine("  <- CurrentTotals -> " + outParams);
+        }
+
+        private static string Money(decimal amount)
+        {
+            return amount.ToString("F2", CultureInfo.InvariantCulture);
         }
 
         public void DisplayMessage(string inParams, out string outParams) { Print("DisplayMessage", inParams); outParams = "{Res=0}"; }

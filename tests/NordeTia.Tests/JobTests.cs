@@ -91,9 +91,9 @@ namespace NordeTia.Tests
             Assert.Contains("not responding", Get(Pos.Take("DisplayMessage", 8000), "Message"));
 
             Call("Close", "{}");
-            int pings = Server.Requests.Count(r => r == "GET ping");
+            int pings = Snapshot(Server.Requests).Count(r => r == "GET ping");
             Thread.Sleep(2500);
-            Assert.Equal(pings, Server.Requests.Count(r => r == "GET ping"));
+            Assert.Equal(pings, Snapshot(Server.Requests).Count(r => r == "GET ping"));
             Assert.False(Pos.Has("DisplayMessage"));
         }
 
@@ -111,7 +111,7 @@ namespace NordeTia.Tests
             Call("SubTotal", "{CurrentSaleAmount=7.80}");
             Call("ItemSold", "{ItemID=6,Desc=Figs,Amount=3.00,AmountWTx=3.00}");
             Thread.Sleep(800);
-            Assert.DoesNotContain(Server.Screens, s => s.Contains("Figs"));
+            Assert.DoesNotContain(Snapshot(Server.Screens), s => s.Contains("Figs"));
 
             Call("Hold", "{}");
             Call("BeginTransaction", "{Training=0}");
@@ -149,7 +149,7 @@ namespace NordeTia.Tests
             Assert.False(Ui.Run(() => Application.OpenForms.OfType<WaitingDialog>().Any()));
             WaitSeen(Server.Screens, "thank-you: ");
             Assert.Equal(Get(completion, "PaymentId"), Get(Call("EndTransaction", "{ContextID=C1}"), "ReversalData"));
-            Assert.DoesNotContain("PUT cancel", Server.Requests);
+            Assert.DoesNotContain("PUT cancel", Snapshot(Server.Requests));
         }
 
         [Fact]
@@ -241,8 +241,8 @@ namespace NordeTia.Tests
             Call("BeginTransaction", "{Training=0}");
             Call("Tender", "{ContextID=F2,TenderFunction=104,TenderAmount=-4.00}");
             Assert.Equal("-4.00", Get(Pos.Take("TenderCompletion"), "ApprovedAmount"));
-            Assert.Equal(2, Server.Requests.Count(r => r == "POST credit"));
-            Assert.DoesNotContain("POST payment", Server.Requests);
+            Assert.Equal(2, Snapshot(Server.Requests).Count(r => r == "POST credit"));
+            Assert.DoesNotContain("POST payment", Snapshot(Server.Requests));
         }
 
         [Fact]
@@ -257,7 +257,7 @@ namespace NordeTia.Tests
             Call("BeginTransaction", "{Reversal=1}");
             Call("Tender", "{ContextID=R2,TenderFunction=104,TenderAmount=-11.30}");
             Assert.Equal("1", Get(Pos.Take("TenderCompletion"), "Res"));
-            Assert.Equal(new[] { paymentId }, Server.Voided);
+            Assert.Equal(new[] { paymentId }, Snapshot(Server.Voided));
 
             Call("Tender", "{ContextID=R3,TenderFunction=104,TenderAmount=-11.30}");
             Assert.Equal("No payments to reverse.", Get(Pos.Take("TenderCompletion"), "ResDesc"));
@@ -274,7 +274,7 @@ namespace NordeTia.Tests
             string second = PaidSale("V2");
             Call("CancelSale", "{}");
             WaitSeen(Server.Voided, second);
-            Assert.Equal(2, Server.Voided.Count);
+            Assert.Equal(2, Snapshot(Server.Voided).Count);
         }
 
         [Fact]
@@ -288,7 +288,7 @@ namespace NordeTia.Tests
             Call("CancelSale", "{}");
             Thread.Sleep(300);
             Assert.False(Pos.Has("Receipt"));
-            Assert.DoesNotContain(Server.Requests, r => r.StartsWith("POST") || r.EndsWith("/void"));
+            Assert.DoesNotContain(Snapshot(Server.Requests), r => r.StartsWith("POST") || r.EndsWith("/void"));
         }
 
         [Fact]

@@ -177,6 +177,12 @@ namespace NordeTia.Tests
             lock (list) return list.Contains(entry);
         }
 
+        /// <summary>A copy of one of the stand-in's lists, taken under its lock.</summary>
+        internal List<string> Snapshot(List<string> list)
+        {
+            lock (list) return new List<string>(list);
+        }
+
         internal void WaitSeen(List<string> list, string entry)
         {
             Ui.WaitUntil(() => Saw(list, entry), entry);

@@ -70,7 +70,7 @@ namespace NordeTia
                 lock (_sync)
                 {
                     if (_timer == null || _paused) return;
-                    if (r.Success) { _failures = 0; _warned = false; return; }
+                    if (r.Success) { ResetFailures(); return; }
                     _failures++;
                     PluginLogger.Warn("Terminal ping failed (" + _failures + "): " + r.ErrorMessage);
                     if (_failures >= MaxFailures && !_warned)

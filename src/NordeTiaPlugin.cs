@@ -1118,7 +1118,7 @@ namespace NordeTia
             "ResDesc",           posResDesc,
             "Function",          resolvedFunc,
             "ApprovedAmount",    result.ApprovedAmount.ToString("F2", CultureInfo.InvariantCulture),
-            "TipAmount",         string.Empty,
+            "TipAmount",         result.TipAmount.ToString("F2", CultureInfo.InvariantCulture),
             "TaxAmount",         result.TaxAmount.ToString("F2", CultureInfo.InvariantCulture),
             "AuthNumber",        result.AuthNumber        ?? string.Empty,
             "Last4Digits",       result.Last4Digits       ?? string.Empty,
@@ -1201,7 +1201,7 @@ namespace NordeTia
 
             lines.Add("");
             // The printed total includes the tip, while TenderCompletion reports the approved
-            // amount without it.
+            // amount without it and the tip apart.
             decimal paidAmount = result.ApprovedAmount + result.TipAmount;
             lines.Add(ReceiptPair("Total", FormatDollars(paidAmount), w));
             lines.Add("");

@@ -66,7 +66,9 @@ namespace NordeTia
                 if (keyIndex < 0) break;
 
                 // Guard against matches embedded in another key (e.g. "Amount=" inside "ExtraBalance=")
-                if (keyIndex > 0 && block[keyIndex - 1] != '{' && block[keyIndex - 1] != ',')
+                // or inside a quoted value (an odd count of quotes before the match)
+                if (keyIndex > 0 && (block[keyIndex - 1] != '{' && block[keyIndex - 1] != ','
+                                     || block.Substring(0, keyIndex).Split('\'').Length % 2 == 0))
                 {
                     searchFrom = keyIndex + 1;
                     continue;

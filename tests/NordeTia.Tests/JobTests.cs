@@ -141,6 +141,7 @@ namespace NordeTia.Tests
             Assert.Equal("C1", Get(completion, "ContextID"));
             Assert.Equal("130", Get(completion, "Function"));
             Assert.Equal("11.30", Get(completion, "ApprovedAmount"));
+            Assert.Equal("2.00", Get(completion, "TipAmount"));
             Assert.Equal("1.30", Get(completion, "TaxAmount"));
             Assert.Equal("1111", Get(completion, "Last4Digits"));
             Assert.Contains("{Line='                 PURCHASE'}", receipt);

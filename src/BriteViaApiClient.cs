@@ -134,12 +134,12 @@ namespace NordeTia
                 "allowCashback",   Json.Bool(allowCashback),
                 "cardNotPresent",  Json.Bool(cardNotPresent));
             if (taxAmount > 0)
-                options.Set("taxAmount", Json.Number(ToСents(taxAmount)));
+                options.Set("taxAmount", Json.Number(ToCents(taxAmount)));
             if (tipEnabled)
                 BuildTipFields(options, tipMode, tipSuggestionsRaw, tipBeforeTax);
 
             JsonValue body = Json.Object(
-                "amount",   Json.Number(ToСents(amount)),
+                "amount",   Json.Number(ToCents(amount)),
                 "final",    Json.Bool(isFinal),
                 "options",  options);
             string safeExt = externalRef ?? String.Empty;
@@ -207,7 +207,7 @@ namespace NordeTia
                 CommonParams());
             PluginLogger.Info("BriteViaApi.Refund → paymentId=" + paymentId + " amount=" + amount.ToString());
             return Put(url, Json.Stringify(
-                Json.Object("amount", Json.Number(ToСents(amount))), false));
+                Json.Object("amount", Json.Number(ToCents(amount))), false));
         }
 
         /// <summary>
@@ -221,7 +221,7 @@ namespace NordeTia
             decimal abs = Math.Abs(amount);
             string json = Json.Stringify(
                 Json.Object(
-                    "amount",         Json.Number(ToСents(abs)),
+                    "amount",         Json.Number(ToCents(abs)),
                     "cardNotPresent", Json.Bool(cardNotPresent)),
                 false);
             PluginLogger.Info(
@@ -421,7 +421,7 @@ namespace NordeTia
         /// Convert a dollar decimal to an integer cent value, rounding away from zero
         /// (typical retail rounding convention).
         /// </summary>
-        private static int ToСents(decimal dollars)
+        private static int ToCents(decimal dollars)
         {
             return (int)Math.Round(dollars * 100m, MidpointRounding.AwayFromZero);
         }

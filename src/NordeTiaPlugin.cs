@@ -311,7 +311,7 @@ namespace NordeTia
             {
                 PluginLogger.Warn("Init rejected — ParamsVersion " + ver.ToString() + " < 2.0");
                 outParams = ProtocolHelper.Pack(
-                    "Res",           "101",
+                    "Res",           ResultCodes.HigherVersion,
                     "ResDesc",       "Requires ParamsVersion >= 2.0",
                     "Name",          PluginName,
                     "Desc",          PluginDesc,
@@ -322,7 +322,7 @@ namespace NordeTia
             // Only for hosts at 2.0 or newer: SubTotalRequired and ItemSoldBehavior are advertised
             // here.
             outParams = ProtocolHelper.Pack(
-                "Res",              "0",
+                "Res",              ResultCodes.OK,
                 "Name",             PluginName,
                 "Desc",             PluginDesc,
                 "FileVersion",      FileVersion,
@@ -383,12 +383,12 @@ namespace NordeTia
                     // restart.
                     PluginLogger.Init(_iniFilePath, ConfigEnableLog);
                     PluginLogger.Info("Setup saved. Terminal=" + dlg.Terminal + " TerminalSearchBy=" + dlg.TerminalSearchBy + " EnableLog=" + dlg.EnableLog.ToString() + " EnableTips=" + dlg.EnableTips.ToString() + " TipMode=" + dlg.TipMode);
-                    outParams = ProtocolHelper.Pack("Res", "0", "Changed", "1");
+                    outParams = ProtocolHelper.Pack("Res", ResultCodes.OK, "Changed", "1");
                 }
                 else
                 {
                     PluginLogger.Info("Setup cancelled.");
-                    outParams = ProtocolHelper.Pack("Res", "0", "Changed", "0");
+                    outParams = ProtocolHelper.Pack("Res", ResultCodes.OK, "Changed", "0");
                 }
             }
         }
@@ -405,7 +405,7 @@ namespace NordeTia
             if (!_isOpen)
             {
                 PluginLogger.Error("Open failed — could not acquire IPOS interface.");
-                outParams = ProtocolHelper.Error("105", "Failed to acquire IPOS interface.");
+                outParams = ProtocolHelper.Error(ResultCodes.Error, "Failed to acquire IPOS interface.");
                 return;
             }
 
@@ -418,7 +418,7 @@ namespace NordeTia
             // Open returns at once.
             SendWelcomeOrCustomScreenAsync();
             _monitor.Start();
-            outParams = ProtocolHelper.Pack("Res", "0");
+            outParams = ProtocolHelper.Pack("Res", ResultCodes.OK);
         }
 
         /// <summary>POS is shutting down — release resources.</summary>
@@ -461,7 +461,7 @@ namespace NordeTia
             // A decline timeout of zero or less falls back to the default of 5 seconds.
             int delay = ConfigDeclineTimeout > 0 ? ConfigDeclineTimeout : DefaultDeclineTimeout;
             ShowDeclineScreenThenRestoreAsync("Transaction timed out", delay);
-            outParams = ProtocolHelper.Pack("Res", "0", "ResDesc", "Cancelled");
+            outParams = ProtocolHelper.Pack("Res", ResultCodes.OK, "ResDesc", "Cancelled");
         }
 
         /// <summary>A cashier logged in.</summary>
@@ -510,7 +510,7 @@ namespace NordeTia
                 SendWelcomeOrCustomScreenAsync();
             // Payment IDs are handed back as ReversalData so a later reversal can void them.
             string reversalData = _paymentIds.Count > 0 ? string.Join(",", _paymentIds.ToArray()) : string.Empty;
-            outParams = ProtocolHelper.Pack("Res", "0", "ReversalData", reversalData);
+            outParams = ProtocolHelper.Pack("Res", ResultCodes.OK, "ReversalData", reversalData);
         }
 
         /// <summary>The sale is about to be put on hold — no plugin action needed.</summary>
@@ -604,7 +604,7 @@ namespace NordeTia
                     {
                         string outP;
                         pos510.EndReversalValidationCompletion(
-                            ProtocolHelper.Pack("PluginName", PluginName, "ContextID", capturedCtx, "Res", "0"),
+                            ProtocolHelper.Pack("PluginName", PluginName, "ContextID", capturedCtx, "Res", ResultCodes.OK),
                             out outP);
                     }
                     catch (Exception ex) { PluginLogger.Error("EndReversalValidationCompletion threw on main thread.", ex); }
@@ -682,9 +682,9 @@ namespace NordeTia
             // Only record types 1, 12 and 13 with a description are shown on the cart display. All
             // items count toward the totals.
             if (ConfigEnableCartDisplay && !string.IsNullOrEmpty(desc) &&
-                (itemRecType == 1
-                 || itemRecType == 12
-                 || itemRecType == 13))
+                (itemRecType == ItemRecordType.Item
+                 || itemRecType == ItemRecordType.Department
+                 || itemRecType == ItemRecordType.SubDepartment))
             {
                 _cart.AddItem(itemId, desc, amount);
                 _cart.ScheduleUpdate(_saleTotal, _taxTotal);
@@ -732,7 +732,7 @@ namespace NordeTia
             _cart.Freeze();
             PluginLogger.Debug("SubTotal. CurrentSaleAmount=" + ProtocolHelper.Unpack(inParams, "CurrentSaleAmount"));
             outParams = ProtocolHelper.Pack(
-                "Res",      "0",
+                "Res",      ResultCodes.OK,
                 "Async",    "0",
                 "NoChange", "0");
         }
@@ -855,7 +855,7 @@ namespace NordeTia
             // Async=1 tells the host the result comes later through TenderCompletion. Timeout is
             // the fixed 60 seconds, not the configured terminal timeout.
             outParams = ProtocolHelper.Pack(
-                "Res",      "0",
+                "Res",      ResultCodes.OK,
                 "Async",    "1",
                 "Timeout",  TenderTimeout.ToString());
         }
@@ -871,7 +871,7 @@ namespace NordeTia
         public void PrepaidActivation(string inParams, out string outParams)
         {
             PluginLogger.Info("PrepaidActivation — not supported.");
-            outParams = ProtocolHelper.Error("108", "PrepaidActivation not supported.");
+            outParams = ProtocolHelper.Error(ResultCodes.NotSupported, "PrepaidActivation not supported.");
         }
 
         /// <summary>POS sends a special card command (programming card etc.).</summary>
@@ -914,14 +914,14 @@ namespace NordeTia
         public void IsExposeMSRReader(string inParams, out string outParams)
         {
             PluginLogger.Debug("IsExposeMSRReader — not supported.");
-            outParams = ProtocolHelper.Error("108", "No MSR exposed.");
+            outParams = ProtocolHelper.Error(ResultCodes.NotSupported, "No MSR exposed.");
         }
 
         /// <summary>Read a card — not applicable for SPIn flow.</summary>
         public void ReadCard(string inParams, out string outParams)
         {
             PluginLogger.Info("ReadCard — not supported.");
-            outParams = ProtocolHelper.Error("108", "ReadCard not supported.");
+            outParams = ProtocolHelper.Error(ResultCodes.NotSupported, "ReadCard not supported.");
         }
 
         // ── IPOSTransactionExtension_4_1_2 ───────────────────────────────────
@@ -937,7 +937,7 @@ namespace NordeTia
         {
             PluginLogger.Debug("SignatureCapture. ContextID=" + ProtocolHelper.Unpack(inParams, "ContextID"));
             outParams = ProtocolHelper.Pack(
-                "Res",                  "0",
+                "Res",                  ResultCodes.OK,
                 "Async",                "0",
                 "PromptForSignature",   "0");
         }
@@ -965,7 +965,7 @@ namespace NordeTia
                     {
                         string outP;
                         pos510.VoidTenderInTransCompletion(
-                            ProtocolHelper.Pack("PluginName", PluginName, "ContextID", ctx, "Res", "0"),
+                            ProtocolHelper.Pack("PluginName", PluginName, "ContextID", ctx, "Res", ResultCodes.OK),
                             out outP);
                     }
                     catch (Exception ex) { PluginLogger.Error("VoidTenderInTransCompletion threw on main thread.", ex); }
@@ -1009,24 +1009,24 @@ namespace NordeTia
 
             if (result.Approved)
             {
-                posRes     = result.Offline ? "2" : "1";
+                posRes     = result.Offline ? ResultCodes.ApprovedOffline : ResultCodes.ApprovedOnline;
                 posResDesc = result.IsTraining ? "Approved (Training)" : "Approved";
             }
             else if (isCancelled)
             {
-                posRes     = "102";
+                posRes     = ResultCodes.Cancelled;
                 posResDesc = _cashierCancelled ? "Cancelled by cashier" : "Transaction cancelled";
                 warnMessage = posResDesc;
             }
             else if (isBusy)
             {
-                posRes     = "103";
+                posRes     = ResultCodes.Declined;
                 posResDesc = "Terminal busy, try again";
                 warnMessage = "Terminal busy";
             }
             else
             {
-                posRes     = "103";
+                posRes     = ResultCodes.Declined;
                 posResDesc = string.IsNullOrEmpty(result.ErrorMessage) ? "Declined" : result.ErrorMessage;
                 warnMessage = ConfigDeclineScreen;
             }

@@ -142,7 +142,7 @@ namespace NordeTia
         /// <summary>{Res=0, ...extra pairs}.</summary>
         public static string Ok(params string[] extra)
         {
-            List<string> args = new List<string> { "Res", "0" };
+            List<string> args = new List<string> { "Res", ResultCodes.OK };
             if (extra != null) args.AddRange(extra);
             return Pack(args.ToArray());
         }

@@ -142,8 +142,7 @@ namespace NordeTia
                 "amount",   Json.Number(ToCents(amount)),
                 "final",    Json.Bool(isFinal),
                 "options",  options);
-            string safeExt = externalRef ?? String.Empty;
-            body.Set("external", Json.String(safeExt));
+            body.Set("external", Json.String(externalRef ?? String.Empty));
 
             string json = Json.Stringify(body, false);
             PluginLogger.Info("BriteViaApi.Payment body=" + json);
@@ -397,14 +396,12 @@ namespace NordeTia
         private string CommonParams()
         {
             string q = String.Concat(
-                "apikey", "=", Uri.EscapeDataString(_apiKey),
-                "&",
-                "terminal", "=", Uri.EscapeDataString(_terminal),
-                "&",
-                "use", "=", Uri.EscapeDataString(_terminalSearchBy));
+                "apikey=", Uri.EscapeDataString(_apiKey),
+                "&terminal=", Uri.EscapeDataString(_terminal),
+                "&use=", Uri.EscapeDataString(_terminalSearchBy));
 
             if (_timeoutSecs > 0)
-                q = q + "&" + "timeout" + "=" + _timeoutSecs.ToString();
+                q = q + "&timeout=" + _timeoutSecs.ToString();
 
             return q;
         }

@@ -34,7 +34,7 @@ namespace NordeTia
 
         public static JsonValue FromBool(bool b) => b ? True : False;
         public static JsonValue FromDouble(double n) => new JsonValue(n);
-        public static JsonValue FromInt(int n) => new JsonValue((double)n);
+        public static JsonValue FromInt(int n) => new JsonValue(n);
         public static JsonValue FromDecimal(decimal n) => new JsonValue((double)n);
         public static JsonValue FromString(string s) => s == null ? Null : new JsonValue(s);
         public static JsonValue FromArray(List<JsonValue> arr) => new JsonValue(arr ?? new List<JsonValue>());

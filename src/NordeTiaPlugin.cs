@@ -231,7 +231,7 @@ namespace NordeTia
             LoadConfig();
         }
 
-        private static int ParseNumb(string value)
+        private static int ParseNumber(string value)
         {
             int result;
             // Null, blank or non-numeric input gives 0. Surrounding spaces are allowed, so " 12 "
@@ -283,7 +283,6 @@ namespace NordeTia
             SynchronizationContext ctx = _mainThreadContext;
             // Warnings are dropped before Open has run and after Close.
             if (pos == null || ctx == null) return;
-            string screenMessage = message;
             // DisplayMessage is posted to the captured main context, not called from the monitor
             // thread.
             ctx.Post(_ =>
@@ -293,7 +292,7 @@ namespace NordeTia
                     string outParams;
                     pos.DisplayMessage(ProtocolHelper.Pack(
                         "PluginName", PluginName, "MessageType", "2", "Destination", "1",
-                        "Message", screenMessage, "Duration", "10"), out outParams);
+                        "Message", message, "Duration", "10"), out outParams);
                 }
                 catch (Exception ex) { PluginLogger.Error("WarnTerminalDown DisplayMessage failed.", ex); }
             }, null);
@@ -344,10 +343,10 @@ namespace NordeTia
             if (!string.IsNullOrEmpty(rw) && int.TryParse(rw, out rwVal) && rwVal > 0)
                 _receiptWidth = rwVal;
             // Store and terminal numbers that are missing or non-numeric become 0 through
-            // ParseNumb.
+            // ParseNumber.
             _stationSection = IniHelper.StationSection(
-                ParseNumb(ProtocolHelper.Unpack(inParams, "StoreNumb")),
-                ParseNumb(ProtocolHelper.Unpack(inParams, "TermNumb")));
+                ParseNumber(ProtocolHelper.Unpack(inParams, "StoreNumb")),
+                ParseNumber(ProtocolHelper.Unpack(inParams, "TermNumb")));
             LoadConfig();
             // The logger is started after LoadConfig because it needs ConfigEnableLog.
             PluginLogger.Init(_iniFilePath, ConfigEnableLog);
@@ -594,7 +593,6 @@ namespace NordeTia
             // synchronous reply is given.
             if (_pos510 != null)
             {
-                string capturedCtx = ctx;
                 IPOSPlugin.IPOS_5_1_0 pos510 = _pos510;
                 // The completion is posted rather than called inline, so it reaches the host after
                 // this method has returned its reply.
@@ -604,7 +602,7 @@ namespace NordeTia
                     {
                         string outP;
                         pos510.EndReversalValidationCompletion(
-                            ProtocolHelper.Pack("PluginName", PluginName, "ContextID", capturedCtx, "Res", ResultCodes.OK),
+                            ProtocolHelper.Pack("PluginName", PluginName, "ContextID", ctx, "Res", ResultCodes.OK),
                             out outP);
                     }
                     catch (Exception ex) { PluginLogger.Error("EndReversalValidationCompletion threw on main thread.", ex); }
@@ -780,14 +778,14 @@ namespace NordeTia
             {
                 try
                 {
-                    string totPayloadCt = null;
-                    _pos.CurrentTotals(string.Empty, ref totPayloadCt);
-                    decimal tax1 = ProtocolHelper.UnpackDecimal(totPayloadCt, "Tax1",     0m);
-                    decimal tax2 = ProtocolHelper.UnpackDecimal(totPayloadCt, "Tax2",     0m);
-                    decimal tax3 = ProtocolHelper.UnpackDecimal(totPayloadCt, "Tax3",     0m);
-                    decimal tax4 = ProtocolHelper.UnpackDecimal(totPayloadCt, "Tax4",     0m);
-                    decimal sub  = ProtocolHelper.UnpackDecimal(totPayloadCt, "SubTotal", 0m);
-                    decimal tot  = ProtocolHelper.UnpackDecimal(totPayloadCt, "Total",    0m);
+                    string totals = null;
+                    _pos.CurrentTotals(string.Empty, ref totals);
+                    decimal tax1 = ProtocolHelper.UnpackDecimal(totals, "Tax1",     0m);
+                    decimal tax2 = ProtocolHelper.UnpackDecimal(totals, "Tax2",     0m);
+                    decimal tax3 = ProtocolHelper.UnpackDecimal(totals, "Tax3",     0m);
+                    decimal tax4 = ProtocolHelper.UnpackDecimal(totals, "Tax4",     0m);
+                    decimal sub  = ProtocolHelper.UnpackDecimal(totals, "SubTotal", 0m);
+                    decimal tot  = ProtocolHelper.UnpackDecimal(totals, "Total",    0m);
 
                     // Only the four tax buckets are summed. SubTotal and Total are read only for
                     // the log.
@@ -955,7 +953,6 @@ namespace NordeTia
             _paymentIds.Clear();
             if (_pos510 != null)
             {
-                string ctx = contextId;
                 IPOSPlugin.IPOS_5_1_0 pos510 = _pos510;
                 // Posted to the main thread so the completion reaches the host after this call
                 // returns.
@@ -965,7 +962,7 @@ namespace NordeTia
                     {
                         string outP;
                         pos510.VoidTenderInTransCompletion(
-                            ProtocolHelper.Pack("PluginName", PluginName, "ContextID", ctx, "Res", ResultCodes.OK),
+                            ProtocolHelper.Pack("PluginName", PluginName, "ContextID", contextId, "Res", ResultCodes.OK),
                             out outP);
                     }
                     catch (Exception ex) { PluginLogger.Error("VoidTenderInTransCompletion threw on main thread.", ex); }

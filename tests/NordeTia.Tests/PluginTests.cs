@@ -6,9 +6,9 @@ using Xunit;
 
 namespace NordeTia.Tests
 {
-    /// <summary>One test for each job of the plug-in, called as the POS calls it.</summary>
-    [Collection("Jobs")]
-    public class JobTests : PluginHarness
+    /// <summary>One test for each thing the plug-in does for the POS, called as the POS calls it.</summary>
+    [Collection("Plugin")]
+    public class PluginTests : PluginHarness
     {
         [Fact]
         public void InitNeedsParamsVersionTwo()

@@ -120,7 +120,7 @@ namespace NordeTia.Tests
         }
     }
 
-    public class RuleTests
+    public class ProtocolTests
     {
         [Theory]
         [InlineData("VISA", "104", "130")]
